@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO.Pipes;
+using System.Text;
 using Xunit;
 
 namespace UninstallHelper.Tests
@@ -24,6 +26,13 @@ namespace UninstallHelper.Tests
             File.CreateSymbolicLink(link, "/bin/sleep");
             started.Add(Process.Start("bash", ["-c", prefix + "exec \"$0\" 300", link]));
             return started[^1];
+        }
+
+        private static string Read(NamedPipeServerStream pipe)
+        {
+            pipe.WaitForConnection();
+            var reader = new BinaryReader(pipe);
+            return Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadInt32()));
         }
 
         public void Dispose() => started.ForEach(p => p.Kill());
@@ -52,6 +61,27 @@ namespace UninstallHelper.Tests
         {
             Start("TALTELOR Plus Service", "trap '' TERM; ");
             Assert.Equal(1, Run(Token));
+        }
+
+        [Fact]
+        public void TellsAdminToolToClose()
+        {
+            using var admin = new NamedPipeServerStream("TaltelorPlusAdmin");
+            using var server = new NamedPipeServerStream("TaltelorPlusServiceServer");
+            var serverConnected = server.WaitForConnectionAsync();
+            var run = Task.Run(() => Run(Token));
+            Assert.Equal("KIKAPCS", Read(admin));
+            Assert.Equal(0, run.Result);
+            Assert.False(serverConnected.IsCompleted);
+        }
+
+        [Fact]
+        public void TellsServerToShutDownWithoutAdminPipe()
+        {
+            using var server = new NamedPipeServerStream("TaltelorPlusServiceServer");
+            var run = Task.Run(() => Run(Token));
+            Assert.Equal("SHUTDOWN_SERVER_AT_UNINSTALL", Read(server));
+            Assert.Equal(0, run.Result);
         }
     }
 }
